@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Core = Autodesk.AutoCAD.ApplicationServices.Core;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -155,7 +156,7 @@ internal sealed class DwgEvidenceReader
                 Array.Empty<object>(),
                 builder.Complete,
                 builder.Diagnostics.Cast<object>().ToArray());
-            return new DwgReadReply(jobId, true, manifest);
+            return new DwgReadReply(jobId, true, manifest, null, null);
         }
         catch (EvidenceBudgetException ex)
         {
@@ -283,7 +284,7 @@ internal sealed class DwgEvidenceReader
         }
     }
 
-    private static void WriteAtomic(string path, byte[] data)
+    internal static void WriteAtomic(string path, byte[] data)
     {
         // An existing target that is a reparse point is refused, so the move below never replaces
         // a link.

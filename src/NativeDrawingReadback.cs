@@ -91,7 +91,7 @@ internal static class NativeDrawingReadback
                 presentPlanEntities == expected.PlanEntities.Count
                     ? null
                     : "Plan entities did not all map to saved native objects."));
-            var expectedDimensions = expected.PlanEntities.Count(item => item.RuntimeType == "Dimension");
+            var expectedDimensions = expected.PlanEntities.Count(item => item.Role == "dimension");
             // This also counts untracked dimensions in model space, so an extra dimension fails
             // the check even though it is not in the plan.
             var observedDimensions = modelEntities.Values.Count(
@@ -170,7 +170,7 @@ internal static class NativeDrawingReadback
             // Annotation extents are always recorded as not_checked whenever text or dimensions
             // are planned. They are never verified here.
             if (expected.PlanEntities.Any(entity => entity.RuntimeType == "DBText") ||
-                expected.PlanEntities.Any(entity => entity.RuntimeType == "Dimension") ||
+                expected.PlanEntities.Any(entity => entity.Role == "dimension") ||
                 expected.GeneratedEntities.Any(entity => entity.RuntimeType == "DBText"))
             {
                 checks.Add(CheckRecord.Make(

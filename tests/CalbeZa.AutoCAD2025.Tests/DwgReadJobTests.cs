@@ -14,7 +14,7 @@ public sealed class DwgReadJobTests
         var root = NewFolder();
         var jobRoot = await DrawnSource(root, "read-1");
 
-        var reply = await DwgEvidenceReader.ExecuteAsync(ReadRequest(jobRoot, "read-1"));
+        var reply = await ReadAsync(ReadRequest(jobRoot, "read-1"));
 
         Assert.True(reply.Ok, reply.Message);
         var manifest = reply.Manifest;
@@ -71,7 +71,7 @@ public sealed class DwgReadJobTests
         };
         if (change == "missing") File.Delete(source);
 
-        var reply = await DwgEvidenceReader.ExecuteAsync(request);
+        var reply = await ReadAsync(request);
 
         Assert.False(reply.Ok);
         Assert.Equal(kind, reply.Kind);
@@ -115,7 +115,7 @@ public sealed class DwgReadJobTests
             database.SaveAs(Path.Combine(jobRoot, "inputs", "source.dwg"), DwgVersion.Current);
         }
 
-        var reply = await DwgEvidenceReader.ExecuteAsync(ReadRequest(jobRoot, "read-3"));
+        var reply = await ReadAsync(ReadRequest(jobRoot, "read-3"));
 
         Assert.True(reply.Ok, reply.Message);
         var evidence = JsonNode.Parse(File.ReadAllBytes(Path.Combine(jobRoot, "artifacts", "dwg_source", "evidence.json")))!;
@@ -156,7 +156,7 @@ public sealed class DwgReadJobTests
             database.SaveAs(Path.Combine(jobRoot, "inputs", "source.dwg"), DwgVersion.Current);
         }
 
-        var reply = await DwgEvidenceReader.ExecuteAsync(ReadRequest(jobRoot, "read-4"));
+        var reply = await ReadAsync(ReadRequest(jobRoot, "read-4"));
 
         Assert.True(reply.Ok, reply.Message);
         Assert.True(reply.Manifest.Complete);

@@ -81,6 +81,20 @@ internal static class TestSupport
             sha256 ?? Sha256(File.ReadAllBytes(Path.Combine(inputs, "source.dwg"))));
     }
 
+    /// <summary>
+    /// Runs a DWG read. The reader frees its one-read gate when the previous read's command task
+    /// ends, a moment after that read's reply, so a "read_in_progress" answer is tried again briefly.
+    /// </summary>
+    public static async Task<DwgReadReply> ReadAsync(DwgReadRequest request)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            var reply = await DwgEvidenceReader.ExecuteAsync(request);
+            if (reply.Kind != "read_in_progress" || attempt == 100) return reply;
+            await Task.Delay(50);
+        }
+    }
+
     /// <summary>Runs a drawing job and copies its DWG to root/jobId/inputs/source.dwg for a read.</summary>
     public static async Task<string> DrawnSource(string root, string jobId)
     {

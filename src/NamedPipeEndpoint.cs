@@ -41,10 +41,9 @@ internal sealed class NamedPipeEndpoint : IDisposable
 
     private async Task ListenAsync(CancellationToken stopping)
     {
-        while (!stopping.IsCancellationRequested)
+        var server = NewServer();
+        while (true)
         {
-            var server = new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
                 await server.WaitForConnectionAsync(stopping).ConfigureAwait(false);
@@ -54,10 +53,18 @@ internal sealed class NamedPipeEndpoint : IDisposable
                 await server.DisposeAsync().ConfigureAwait(false);
                 return;
             }
+            var connected = server;
+            // The next instance listens before this connection is served, so a client that comes
+            // right after this one's reply always finds the pipe.
+            server = NewServer();
             // Not awaited: the next connection is accepted while this one is served.
-            _ = ServeAsync(server);
+            _ = ServeAsync(connected);
         }
     }
+
+    private NamedPipeServerStream NewServer() =>
+        new(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private static async Task ServeAsync(NamedPipeServerStream server)
     {

@@ -52,4 +52,22 @@ public sealed class PipeEndpointTests
             plugin.Terminate();
         }
     }
+
+    [Fact]
+    public async Task BackToBackRequestsFindTheNextListener()
+    {
+        var plugin = new PluginEntry();
+        plugin.Initialize();
+        try
+        {
+            // The first send waits for the endpoint to start; each later client tries only once.
+            Assert.Equal("invalid_request", (string)(await SendAsync("not json"))["kind"]!);
+            for (var request = 0; request < 100; request++)
+                Assert.Equal("invalid_request", (string)(await SendAsync("not json", 0))["kind"]!);
+        }
+        finally
+        {
+            plugin.Terminate();
+        }
+    }
 }

@@ -108,13 +108,14 @@ internal static class TestSupport
     public static string PipeName() =>
         "CalbeZa.AutoCAD2025." + Sha256(File.ReadAllBytes(typeof(PluginEntry).Assembly.Location))[..16];
 
-    public static async Task<JsonObject> SendAsync(string line)
+    /// <summary>Sends one line and reads the reply; the client writes and reads at once, as a script does.</summary>
+    public static async Task<JsonObject> SendAsync(string line, int connectTimeout = 10000)
     {
         using var client = new NamedPipeClientStream(".", PipeName(), PipeDirection.InOut);
-        await client.ConnectAsync(10000);
-        await client.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));
+        await client.ConnectAsync(connectTimeout);
+        client.Write(Encoding.UTF8.GetBytes(line + "\n"));
         using var reader = new StreamReader(client, Encoding.UTF8);
-        return JsonNode.Parse((await reader.ReadLineAsync())!)!.AsObject();
+        return JsonNode.Parse(reader.ReadLine()!)!.AsObject();
     }
 
     /// <summary>Opens a saved drawing through the AutoCAD stand-in, as the readback does.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for AutoCAD 2025's .NET API (Autodesk.AutoCAD.Geometry): only the members this plug-in calls.
 namespace Autodesk.AutoCAD.Geometry;
 
-public readonly struct Point2d : IEquatable<Point2d>
+public readonly struct Point2d
 {
     public Point2d(double x, double y)
     {
@@ -13,16 +13,9 @@ public readonly struct Point2d : IEquatable<Point2d>
     public double Y { get; }
 
     public double GetDistanceTo(Point2d point) => Math.Sqrt(((X - point.X) * (X - point.X)) + ((Y - point.Y) * (Y - point.Y)));
-
-    public bool Equals(Point2d other) => X.Equals(other.X) && Y.Equals(other.Y);
-    public override bool Equals(object obj) => obj is Point2d other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(X, Y);
-    public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-    public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
-    public override string ToString() => FormattableString.Invariant($"({X},{Y})");
 }
 
-public readonly struct Point3d : IEquatable<Point3d>
+public readonly struct Point3d
 {
     public Point3d(double x, double y, double z)
     {
@@ -44,16 +37,9 @@ public readonly struct Point3d : IEquatable<Point3d>
     public static Point3d operator +(Point3d point, Vector3d vector) => new(point.X + vector.X, point.Y + vector.Y, point.Z + vector.Z);
     public static Point3d operator -(Point3d point, Vector3d vector) => new(point.X - vector.X, point.Y - vector.Y, point.Z - vector.Z);
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-
-    public bool Equals(Point3d other) => X.Equals(other.X) && Y.Equals(other.Y) && Z.Equals(other.Z);
-    public override bool Equals(object obj) => obj is Point3d other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-    public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
-    public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
-    public override string ToString() => FormattableString.Invariant($"({X},{Y},{Z})");
 }
 
-public readonly struct Vector3d : IEquatable<Vector3d>
+public readonly struct Vector3d
 {
     public Vector3d(double x, double y, double z)
     {
@@ -87,13 +73,6 @@ public readonly struct Vector3d : IEquatable<Vector3d>
     internal Vector3d Times(double factor) => new(X * factor, Y * factor, Z * factor);
 
     internal Vector3d Plus(Vector3d vector) => new(X + vector.X, Y + vector.Y, Z + vector.Z);
-
-    public bool Equals(Vector3d other) => X.Equals(other.X) && Y.Equals(other.Y) && Z.Equals(other.Z);
-    public override bool Equals(object obj) => obj is Vector3d other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-    public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-    public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
-    public override string ToString() => FormattableString.Invariant($"({X},{Y},{Z})");
 }
 
 /// <summary>An affine 4 x 4 transform, stored row-major; the default value is the identity.</summary>
@@ -139,7 +118,7 @@ public readonly struct Matrix3d
         (this[2, 0] * point.X) + (this[2, 1] * point.Y) + (this[2, 2] * point.Z) + this[2, 3]);
 }
 
-public readonly struct Scale3d : IEquatable<Scale3d>
+public readonly struct Scale3d
 {
     public Scale3d(double factor) : this(factor, factor, factor) { }
 
@@ -153,11 +132,4 @@ public readonly struct Scale3d : IEquatable<Scale3d>
     public double X { get; }
     public double Y { get; }
     public double Z { get; }
-
-    public bool Equals(Scale3d other) => X.Equals(other.X) && Y.Equals(other.Y) && Z.Equals(other.Z);
-    public override bool Equals(object obj) => obj is Scale3d other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-    public static bool operator ==(Scale3d a, Scale3d b) => a.Equals(b);
-    public static bool operator !=(Scale3d a, Scale3d b) => !a.Equals(b);
-    public override string ToString() => FormattableString.Invariant($"({X},{Y},{Z})");
 }

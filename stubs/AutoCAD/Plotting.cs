@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.PlottingServices;
 public enum ProcessPlotState
 {
     NotPlotting,
-    BackgroundPlotting,
     ForegroundPlotting,
 }
 
@@ -42,10 +41,13 @@ public sealed class PlotPageInfo
 {
 }
 
-/// <summary>What to plot: a layout, and settings that override the layout's own.</summary>
+/// <summary>What to plot: a layout, and settings that override the layout's own; the stand-in plots the settings.</summary>
 public sealed class PlotInfo
 {
-    public ObjectId Layout { get; set; }
+    public ObjectId Layout
+    {
+        set { }
+    }
 
     public PlotSettings OverrideSettings { get; set; }
 
@@ -55,17 +57,20 @@ public sealed class PlotInfo
 
 public sealed class PlotInfoValidator
 {
-    public MatchingPolicy MediaMatchingPolicy { get; set; }
+    /// <summary>Only exact media are matched, whatever the policy.</summary>
+    public MatchingPolicy MediaMatchingPolicy
+    {
+        set { }
+    }
 
     /// <summary>
-    /// Accepts the override settings (or, without them, the layout's) when they name the
-    /// "DWG To PDF.pc3" device and one of its media; no other medium is matched.
+    /// Accepts the override settings when they name the "DWG To PDF.pc3" device and one of its
+    /// media; no other medium is matched.
     /// </summary>
     public void Validate(PlotInfo info)
     {
         ArgumentNullException.ThrowIfNull(info);
-        var settings = info.OverrideSettings ?? info.Layout.Target as Layout
-            ?? throw new ArgumentException("The plot info has neither a layout nor settings.", nameof(info));
+        var settings = info.OverrideSettings ?? throw new ArgumentException("The plot info has no override settings.", nameof(info));
         if (!PdfPlotter.IsDevice(settings.PlotConfigurationName))
             throw new InvalidOperationException("The plot device " + settings.PlotConfigurationName + " is not configured.");
         if (!PdfPlotter.Media.ContainsKey(settings.CanonicalMediaName ?? ""))

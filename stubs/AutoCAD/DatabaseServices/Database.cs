@@ -41,7 +41,6 @@ public enum DwgVersion
 
 public enum FileOpenMode
 {
-    OpenForReadAndReadShare,
     OpenForReadAndAllShare,
 }
 
@@ -56,12 +55,8 @@ public sealed class Database : IDisposable
     internal const int DocumentThumbnailWidth = 160;
     internal const int DocumentThumbnailHeight = 120;
 
-    private static readonly string[] LinetypeFileNames = ["acad.lin", "acadiso.lin"];
-
-    /// <summary>The linetypes of the standard linetype files, each also in a half ("2") and a double ("X2") size.</summary>
-    private static readonly HashSet<string> StandardLinetypes = new[] { "BORDER", "CENTER", "DASHDOT", "DASHED", "DIVIDE", "DOT", "HIDDEN", "PHANTOM" }
-        .SelectMany(name => new[] { name, name + "2", name + "X2" })
-        .ToHashSet(StringComparer.OrdinalIgnoreCase);
+    /// <summary>The linetypes of the standard linetype file acad.lin that the plug-in loads.</summary>
+    private static readonly HashSet<string> StandardLinetypes = new(["CENTER", "HIDDEN"], StringComparer.OrdinalIgnoreCase);
 
     private DimStyleTableRecord _dimstyle;
     private FileStream _input;
@@ -83,7 +78,6 @@ public sealed class Database : IDisposable
     public ObjectId BlockTableId => IdOf(BlockTable);
     public ObjectId LayerTableId => IdOf(LayerTable);
     public ObjectId LinetypeTableId => IdOf(LinetypeTable);
-    public ObjectId DimStyleTableId => IdOf(DimStyleTable);
     public ObjectId LayoutDictionaryId => IdOf(LayoutDictionary);
 
     /// <summary>The current dimension style.</summary>
@@ -119,11 +113,9 @@ public sealed class Database : IDisposable
     /// <summary>Set for the database of a Document; saving it then stores a placeholder thumbnail.</summary>
     internal bool BelongsToDocument { get; set; }
 
-    internal string CurrentLayoutName { get; set; } = "Model";
-
     public void LoadLineTypeFile(string lineTypeName, string fileName)
     {
-        if (!LinetypeFileNames.Contains(Path.GetFileName(fileName ?? ""), StringComparer.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFileName(fileName ?? ""), "acad.lin", StringComparison.OrdinalIgnoreCase))
             throw new FileNotFoundException("The linetype file was not found.", fileName);
         if (lineTypeName is null || !StandardLinetypes.TryGetValue(lineTypeName, out var name))
             throw new ArgumentException("The linetype " + lineTypeName + " is not defined in " + fileName + ".", nameof(lineTypeName));
@@ -133,21 +125,20 @@ public sealed class Database : IDisposable
 
     public void SaveAs(string fileName, DwgVersion version) => SaveAs(fileName, false, version, SecurityParameters);
 
+    /// <summary>Writes the drawing over any file of that name; no .bak copy is kept.</summary>
     public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, SecurityParameters security)
     {
-        if (bBakAndRename && File.Exists(fileName)) File.Move(fileName, Path.ChangeExtension(fileName, ".bak"), true);
         var thumbnail = ThumbnailSize ?? (BelongsToDocument ? (DocumentThumbnailWidth, DocumentThumbnailHeight) : null);
         DwgFile.Write(this, fileName, thumbnail);
     }
 
     /// <summary>
-    /// Replaces the content with the drawing in the file. The file stays open (shared as the mode
-    /// says) until CloseInput(true) or Dispose; a file not in the stand-in's form throws.
+    /// Replaces the content with the drawing in the file. The file stays open (shared for reading,
+    /// writing and deleting) until CloseInput(true) or Dispose; a file not in the stand-in's form throws.
     /// </summary>
     public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
     {
-        var share = mode == FileOpenMode.OpenForReadAndAllShare ? FileShare.ReadWrite | FileShare.Delete : FileShare.Read;
-        var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, share);
+        var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         try
         {
             DwgFile.Read(this, stream);

@@ -8,7 +8,7 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 /// A dimension keeps its own copy of the style values: they are copied from the style when the
 /// dimension gets one (in its constructor, through SetDatabaseDefaults or DimensionStyle), and a
 /// value set on the dimension afterwards stays on the dimension. Without a style it starts from a
-/// new DimStyleTableRecord's defaults. Its extents are the box of its definition points and text position.
+/// new DimStyleTableRecord's defaults.
 /// </summary>
 public abstract class Dimension : Entity, IDimensionValues
 {
@@ -64,10 +64,6 @@ public abstract class Dimension : Entity, IDimensionValues
     internal void RestoreStyle(ObjectId dimStyle) => _dimensionStyle = dimStyle;
 
     internal abstract double MeasuredLength();
-
-    internal abstract IEnumerable<Point3d> DefinitionPoints();
-
-    internal override IEnumerable<Point3d> ExtentPoints() => DefinitionPoints().Append(TextPosition);
 }
 
 /// <summary>A linear dimension measured along the direction Rotation (radians from the X axis).</summary>
@@ -95,8 +91,6 @@ public sealed class RotatedDimension : Dimension
     private Vector3d Direction => new(Math.Cos(Rotation), Math.Sin(Rotation), 0);
 
     internal override double MeasuredLength() => Math.Abs((XLine2Point - XLine1Point).DotProduct(Direction));
-
-    internal override IEnumerable<Point3d> DefinitionPoints() => [XLine1Point, XLine2Point, DimLinePoint];
 }
 
 /// <summary>A diameter dimension across a circle from ChordPoint to FarChordPoint.</summary>
@@ -116,8 +110,6 @@ public sealed class DiametricDimension : Dimension
     public Point3d FarChordPoint { get; set; }
 
     internal override double MeasuredLength() => ChordPoint.DistanceTo(FarChordPoint);
-
-    internal override IEnumerable<Point3d> DefinitionPoints() => [ChordPoint, FarChordPoint];
 }
 
 /// <summary>A radius dimension from Center to ChordPoint.</summary>
@@ -137,6 +129,4 @@ public sealed class RadialDimension : Dimension
     public Point3d ChordPoint { get; set; }
 
     internal override double MeasuredLength() => Center.DistanceTo(ChordPoint);
-
-    internal override IEnumerable<Point3d> DefinitionPoints() => [Center, ChordPoint];
 }

@@ -268,7 +268,6 @@ internal static class DwgFile
         database.Dimstyle = IdOf(root["dimstyle"]);
         database.Insunits = Enum.Parse<UnitsValue>((string)root["insunits"]!);
         database.NextHandle = Math.Max(database.NextHandle, ParseHandle(root["handseed"]));
-        database.CurrentLayoutName = "Model";
         database.ThumbnailSize = root["thumbnail"] is JsonObject thumbnail && (int)thumbnail["width"]! > 0 && (int)thumbnail["height"]! > 0
             ? ((int)thumbnail["width"]!, (int)thumbnail["height"]!)
             : null;

@@ -1,5 +1,6 @@
 // Stand-in for AutoCAD 2025's .NET API (Autodesk.AutoCAD.DatabaseServices): only the members this plug-in calls.
-// Entities other than dimensions. Geometric extents are computed from each entity's geometry.
+// Entities other than dimensions. Geometric extents are computed from the geometry of lines,
+// straight polylines, circles and arcs, the entities whose extents the plug-in reads.
 using System.Collections;
 using Autodesk.AutoCAD.Geometry;
 
@@ -19,8 +20,8 @@ public abstract class Entity : DBObject
 
     public virtual void SetDatabaseDefaults(Database database) => ArgumentNullException.ThrowIfNull(database);
 
-    /// <summary>Points whose bounding box is the entity's extents.</summary>
-    internal abstract IEnumerable<Point3d> ExtentPoints();
+    /// <summary>Points whose bounding box is the entity's extents; none for the other entity types.</summary>
+    internal virtual IEnumerable<Point3d> ExtentPoints() => [];
 }
 
 public sealed class Line : Entity
@@ -40,7 +41,7 @@ public sealed class Line : Entity
 
 /// <summary>
 /// A lightweight polyline in the WCS XY plane at elevation 0 (its normal is +Z). Segment widths
-/// are accepted but not kept.
+/// are accepted but not kept; its extents are those of its vertices, as for straight segments.
 /// </summary>
 public sealed class Polyline : Entity
 {
@@ -64,31 +65,7 @@ public sealed class Polyline : Entity
 
     public double GetBulgeAt(int index) => _vertices[index].Bulge;
 
-    /// <summary>The vertices, plus the outermost points of each bulged (arc) segment.</summary>
-    internal override IEnumerable<Point3d> ExtentPoints()
-    {
-        var segments = Closed ? _vertices.Count : _vertices.Count - 1;
-        for (var index = 0; index < _vertices.Count; index++)
-        {
-            yield return GetPoint3dAt(index);
-            var bulge = _vertices[index].Bulge;
-            if (index >= segments || bulge == 0) continue;
-            var start = GetPoint3dAt(index);
-            var end = GetPoint3dAt((index + 1) % _vertices.Count);
-            var chord = end - start;
-            if (chord.Length == 0) continue;
-            // The included angle is 4·atan(bulge), counter-clockwise when positive; the centre lies
-            // off the chord's midpoint by half the chord over tan(angle / 2), to its left.
-            var sweep = 4 * Math.Atan(bulge);
-            var offset = chord.Length / 2 / Math.Tan(sweep / 2);
-            var left = new Vector3d(-chord.Y, chord.X, 0).GetNormal();
-            var center = start + chord.Times(0.5).Plus(left.Times(offset));
-            var radius = center.DistanceTo(start);
-            var startAngle = Math.Atan2(start.Y - center.Y, start.X - center.X);
-            foreach (var point in Shapes.ArcPoints(center, radius, sweep >= 0 ? startAngle : startAngle + sweep, Math.Abs(sweep)))
-                yield return point;
-        }
-    }
+    internal override IEnumerable<Point3d> ExtentPoints() => Enumerable.Range(0, _vertices.Count).Select(GetPoint3dAt);
 }
 
 public sealed class Circle : Entity
@@ -163,10 +140,7 @@ public sealed class Arc : Entity
         Shapes.ArcPoints(Center, Radius, StartAngle, Shapes.NormalizeAngle(EndAngle - StartAngle));
 }
 
-/// <summary>
-/// Single-line text. Its extents are the rotated box from Position that is Height high and, taking
-/// each character as wide as the height times WidthFactor, as long as the string.
-/// </summary>
+/// <summary>Single-line text.</summary>
 public class DBText : Entity
 {
     public Point3d Position { get; set; }
@@ -180,9 +154,6 @@ public class DBText : Entity
     public double WidthFactor { get; set; } = 1;
 
     public double Oblique { get; set; }
-
-    internal override IEnumerable<Point3d> ExtentPoints() =>
-        Shapes.Box(Position, Rotation, (TextString ?? "").Length * Height * WidthFactor, Height);
 }
 
 public sealed class AttributeReference : DBText
@@ -190,11 +161,7 @@ public sealed class AttributeReference : DBText
     public string Tag { get; set; } = "";
 }
 
-/// <summary>
-/// Multi-line text anchored at its top-left corner. Its extents are Width wide (or, when Width is
-/// 0, as wide as its longest line at one text height per character) and one text height per line
-/// ("\P" separates lines) downwards.
-/// </summary>
+/// <summary>Multi-line text anchored at its top-left corner; "\P" separates its lines.</summary>
 public sealed class MText : Entity
 {
     public Point3d Location { get; set; }
@@ -206,22 +173,11 @@ public sealed class MText : Entity
     public double Width { get; set; }
 
     public double Rotation { get; set; }
-
-    internal override IEnumerable<Point3d> ExtentPoints()
-    {
-        var lines = (Contents ?? "").Split("\\P");
-        var width = Width > 0 ? Width : lines.Max(line => line.Length) * TextHeight;
-        var height = lines.Length * TextHeight;
-        var down = new Vector3d(Math.Sin(Rotation), -Math.Cos(Rotation), 0).Times(height);
-        return Shapes.Box(Location + down, Rotation, width, height);
-    }
 }
 
 /// <summary>An insert of a block definition, which it shows scaled, then rotated about Z, then moved to Position.</summary>
 public sealed class BlockReference : Entity
 {
-    private const int MaxNesting = 64;
-
     public BlockReference(Point3d position, ObjectId blockTableRecord)
     {
         Position = position;
@@ -245,23 +201,6 @@ public sealed class BlockReference : Entity
         Matrix3d.Multiply(Matrix3d.RotationAboutZ(Rotation), Matrix3d.Scaling(ScaleFactors)));
 
     public AttributeCollection AttributeCollection { get; }
-
-    internal override IEnumerable<Point3d> ExtentPoints() => ExtentPoints(0);
-
-    /// <summary>The transformed corners of each entity's box in the block, and the attributes' own points.</summary>
-    private IEnumerable<Point3d> ExtentPoints(int nesting)
-    {
-        if (nesting > MaxNesting) throw new InvalidOperationException("The block references itself.");
-        var transform = BlockTransform;
-        var definition = BlockTableRecord.Target as BlockTableRecord;
-        foreach (var entity in definition?.Entities ?? [])
-        {
-            var points = entity is BlockReference inner ? inner.ExtentPoints(nesting + 1) : entity.ExtentPoints();
-            foreach (var corner in Extents3d.Of(points).Corners()) yield return corner.TransformBy(transform);
-        }
-        foreach (var attribute in AttributeCollection.Attributes)
-            foreach (var point in attribute.ExtentPoints()) yield return point;
-    }
 }
 
 /// <summary>The attributes of a block reference; enumerating it gives the ids of those not erased.</summary>
@@ -335,12 +274,6 @@ public sealed class Viewport : Entity
             return 2 + onViewports.IndexOf(this);
         }
     }
-
-    internal override IEnumerable<Point3d> ExtentPoints()
-    {
-        var half = new Vector3d(Width / 2, Height / 2, 0);
-        return [CenterPoint - half, CenterPoint + half];
-    }
 }
 
 /// <summary>Plane geometry shared by the entities.</summary>
@@ -371,14 +304,6 @@ internal static class Shapes
             var angle = quadrant * Math.PI / 2;
             if (NormalizeAngle(angle - startAngle) <= sweep) yield return PointAt(center, radius, angle);
         }
-    }
-
-    /// <summary>The corners of a rectangle with one corner at origin, rotated by the angle about Z.</summary>
-    internal static IEnumerable<Point3d> Box(Point3d origin, double rotation, double width, double height)
-    {
-        var along = new Vector3d(Math.Cos(rotation), Math.Sin(rotation), 0);
-        var up = new Vector3d(-Math.Sin(rotation), Math.Cos(rotation), 0);
-        return [origin, origin + along.Times(width), origin + up.Times(height), origin + along.Times(width).Plus(up.Times(height))];
     }
 
     /// <summary>The X axis of the plane with this normal, by AutoCAD's arbitrary-axis rule.</summary>

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public readonly struct Extents3d : IEquatable<Extents3d>
+public readonly struct Extents3d
 {
     public Extents3d(Point3d min, Point3d max)
     {
@@ -34,20 +34,4 @@ public readonly struct Extents3d : IEquatable<Extents3d>
         if (!any) throw new InvalidOperationException("The object has no geometric extents.");
         return new(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ));
     }
-
-    /// <summary>The eight corners of the box.</summary>
-    internal IEnumerable<Point3d> Corners()
-    {
-        foreach (var x in new[] { MinPoint.X, MaxPoint.X })
-            foreach (var y in new[] { MinPoint.Y, MaxPoint.Y })
-                foreach (var z in new[] { MinPoint.Z, MaxPoint.Z })
-                    yield return new Point3d(x, y, z);
-    }
-
-    public bool Equals(Extents3d other) => MinPoint.Equals(other.MinPoint) && MaxPoint.Equals(other.MaxPoint);
-    public override bool Equals(object obj) => obj is Extents3d other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(MinPoint, MaxPoint);
-    public static bool operator ==(Extents3d a, Extents3d b) => a.Equals(b);
-    public static bool operator !=(Extents3d a, Extents3d b) => !a.Equals(b);
-    public override string ToString() => $"({MinPoint},{MaxPoint})";
 }

@@ -9,54 +9,29 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public enum PlotPaperUnit
 {
-    Inches,
     Millimeters,
-    Pixels,
 }
 
 public enum PlotType
 {
     Display,
-    Extents,
-    Limits,
-    View,
-    Window,
     Layout,
 }
 
 public enum PlotRotation
 {
     Degrees000,
-    Degrees090,
-    Degrees180,
-    Degrees270,
 }
 
 /// <summary>Standard plot scales; StdScale{paper}To{drawing} plots drawing units onto paper units.</summary>
 public enum StdScaleType
 {
     StdScale1To1,
-    StdScale1To2,
-    StdScale1To4,
-    StdScale1To5,
-    StdScale1To10,
-    StdScale1To20,
-    StdScale1To50,
-    StdScale1To100,
-    StdScale2To1,
-    StdScale4To1,
-    StdScale10To1,
 }
 
 public readonly struct DBDictionaryEntry
 {
-    public DBDictionaryEntry(string key, ObjectId value)
-    {
-        Key = key;
-        Value = value;
-    }
-
-    public string Key { get; }
+    public DBDictionaryEntry(ObjectId value) => Value = value;
 
     public ObjectId Value { get; }
 }
@@ -82,7 +57,7 @@ public sealed class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     }
 
     public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
-        _entries.Select(entry => new DBDictionaryEntry(entry.Key, entry.Value.ObjectId)).ToList().GetEnumerator();
+        _entries.Values.Select(value => new DBDictionaryEntry(value.ObjectId)).ToList().GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -167,13 +142,12 @@ public sealed class LayoutManager
 
     public static LayoutManager Current { get; } = new();
 
+    /// <summary>The stand-in shows no layout, so setting one only checks that it exists.</summary>
     public string CurrentLayout
     {
-        get => WorkingDatabase.CurrentLayoutName;
         set
         {
-            var database = WorkingDatabase;
-            database.CurrentLayoutName = FindLayout(database, value)?.LayoutName ?? throw new ArgumentException("No layout named " + value + " exists.", nameof(value));
+            if (FindLayout(WorkingDatabase, value) is null) throw new ArgumentException("No layout named " + value + " exists.", nameof(value));
         }
     }
 
@@ -185,18 +159,9 @@ public sealed class LayoutManager
     /// <summary>The layout's id, or ObjectId.Null when there is no such layout.</summary>
     public ObjectId GetLayoutId(string name) => FindLayout(WorkingDatabase, name)?.ObjectId ?? ObjectId.Null;
 
-    /// <summary>Adds a paper-space layout with a new paper-space block record "*Paper_Space{n}".</summary>
-    public ObjectId CreateLayout(string name)
-    {
-        var database = WorkingDatabase;
-        if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("A layout needs a name.", nameof(name));
-        if (FindLayout(database, name) is not null) throw new ArgumentException("A layout named " + name + " already exists.", nameof(name));
-        var number = 0;
-        while (database.BlockTable.Has(BlockTableRecord.PaperSpace + number)) number++;
-        var block = new BlockTableRecord { Name = BlockTableRecord.PaperSpace + number };
-        database.BlockTable.Add(block);
-        return database.LayoutDictionary.SetAt(name, new Layout(name, block, false));
-    }
+    /// <summary>The template's Layout1 is the only sheet the plug-in uses, so the stand-in makes no other.</summary>
+    public ObjectId CreateLayout(string name) =>
+        throw new NotSupportedException("The stand-in creates no layouts; its template holds Layout1.");
 
     private static Layout FindLayout(Database database, string name) =>
         name is not null && database.LayoutDictionary.Contains(name) ? (Layout)database.LayoutDictionary.GetAt(name).Target : null;

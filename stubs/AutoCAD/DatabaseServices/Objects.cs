@@ -21,25 +21,16 @@ public readonly struct ObjectId : IEquatable<ObjectId>
     internal DBObject Target => _object;
 
     public bool Equals(ObjectId other) => ReferenceEquals(_object, other._object);
-    public override bool Equals(object obj) => obj is ObjectId other && Equals(other);
     public override int GetHashCode() => _object is null ? 0 : RuntimeHelpers.GetHashCode(_object);
-    public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
-    public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
-    public override string ToString() => _object is null ? "(0)" : "(" + _object.Handle + ")";
 }
 
 /// <summary>A database-unique object number; ToString gives it as uppercase hex, e.g. "1F".</summary>
-public readonly struct Handle : IEquatable<Handle>
+public readonly struct Handle
 {
     public Handle(long value) => Value = value;
 
     public long Value { get; }
 
-    public bool Equals(Handle other) => Value == other.Value;
-    public override bool Equals(object obj) => obj is Handle other && Equals(other);
-    public override int GetHashCode() => Value.GetHashCode();
-    public static bool operator ==(Handle a, Handle b) => a.Equals(b);
-    public static bool operator !=(Handle a, Handle b) => !a.Equals(b);
     public override string ToString() => Value.ToString("X", System.Globalization.CultureInfo.InvariantCulture);
 }
 

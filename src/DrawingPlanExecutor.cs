@@ -1105,6 +1105,7 @@ internal static partial class DrawingPlanExecutor
             case "dimension" when entity.DimensionKind == "linear":
                 yield return entity.Start;
                 yield return entity.End;
+                yield return entity.TextPosition;
                 break;
             case "dimension":
                 yield return entity.Center;

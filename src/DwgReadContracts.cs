@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace CalbeZa.AutoCAD2025
 {
     /// <summary>
@@ -5,40 +7,40 @@ namespace CalbeZa.AutoCAD2025
     /// does not change the JSON, but editing a JsonPropertyName attribute does.
     /// </summary>
     internal sealed record DwgReadRequest(
-        [property: System.Text.Json.Serialization.JsonPropertyName("protocol_version")] int ProtocolVersion,
-        [property: System.Text.Json.Serialization.JsonPropertyName("dwg_read_contract_version")] int DwgReadContractVersion,
-        [property: System.Text.Json.Serialization.JsonPropertyName("operation")] string Operation,
-        [property: System.Text.Json.Serialization.JsonPropertyName("nonce")] string Nonce,
-        [property: System.Text.Json.Serialization.JsonPropertyName("job_id")] string JobId,
-        [property: System.Text.Json.Serialization.JsonPropertyName("source_root")] string SourceRoot,
-        [property: System.Text.Json.Serialization.JsonPropertyName("source_sha256")] string SourceSha256);
+        [property: JsonPropertyName("protocol_version")] int ProtocolVersion,
+        [property: JsonPropertyName("dwg_read_contract_version")] int DwgReadContractVersion,
+        [property: JsonPropertyName("operation")] string Operation,
+        [property: JsonPropertyName("nonce")] string Nonce,
+        [property: JsonPropertyName("job_id")] string JobId,
+        [property: JsonPropertyName("source_root")] string SourceRoot,
+        [property: JsonPropertyName("source_sha256")] string SourceSha256);
 
     /// <summary>
     /// Top-level result of one read job. Pages and Diagnostics are typed as object, so
     /// System.Text.Json writes each item by its runtime type but reads them back as JsonElement.
     /// </summary>
     internal sealed record DwgReadManifest(
-        [property: System.Text.Json.Serialization.JsonPropertyName("source_sha256")] string SourceSha256,
-        [property: System.Text.Json.Serialization.JsonPropertyName("extractor_version")] string ExtractorVersion,
-        [property: System.Text.Json.Serialization.JsonPropertyName("evidence_sha256")] string EvidenceSha256,
-        [property: System.Text.Json.Serialization.JsonPropertyName("byte_size")] long ByteSize,
-        [property: System.Text.Json.Serialization.JsonPropertyName("artifacts")] System.Collections.Generic.IReadOnlyList<DwgArtifactManifest> Artifacts,
-        [property: System.Text.Json.Serialization.JsonPropertyName("pages")] System.Collections.Generic.IReadOnlyList<object> Pages,
-        [property: System.Text.Json.Serialization.JsonPropertyName("complete")] bool Complete,
-        [property: System.Text.Json.Serialization.JsonPropertyName("diagnostics")] System.Collections.Generic.IReadOnlyList<object> Diagnostics);
+        [property: JsonPropertyName("source_sha256")] string SourceSha256,
+        [property: JsonPropertyName("extractor_version")] string ExtractorVersion,
+        [property: JsonPropertyName("evidence_sha256")] string EvidenceSha256,
+        [property: JsonPropertyName("byte_size")] long ByteSize,
+        [property: JsonPropertyName("artifacts")] IReadOnlyList<DwgArtifactManifest> Artifacts,
+        [property: JsonPropertyName("pages")] IReadOnlyList<object> Pages,
+        [property: JsonPropertyName("complete")] bool Complete,
+        [property: JsonPropertyName("diagnostics")] IReadOnlyList<object> Diagnostics);
 
     internal sealed record DwgArtifactManifest(
-        [property: System.Text.Json.Serialization.JsonPropertyName("artifact_id")] string ArtifactId,
-        [property: System.Text.Json.Serialization.JsonPropertyName("page_count")] int PageCount,
-        [property: System.Text.Json.Serialization.JsonPropertyName("complete")] bool Complete,
-        [property: System.Text.Json.Serialization.JsonPropertyName("diagnostics")] System.Collections.Generic.IReadOnlyList<object> Diagnostics);
+        [property: JsonPropertyName("artifact_id")] string ArtifactId,
+        [property: JsonPropertyName("page_count")] int PageCount,
+        [property: JsonPropertyName("complete")] bool Complete,
+        [property: JsonPropertyName("diagnostics")] IReadOnlyList<object> Diagnostics);
 
     internal sealed record DwgReadReply(
-        [property: System.Text.Json.Serialization.JsonPropertyName("job_id")] string JobId,
-        [property: System.Text.Json.Serialization.JsonPropertyName("ok")] bool Ok,
-        [property: System.Text.Json.Serialization.JsonPropertyName("manifest")] DwgReadManifest Manifest,
-        [property: System.Text.Json.Serialization.JsonPropertyName("kind")] string Kind,
-        [property: System.Text.Json.Serialization.JsonPropertyName("message")] string Message)
+        [property: JsonPropertyName("job_id")] string JobId,
+        [property: JsonPropertyName("ok")] bool Ok,
+        [property: JsonPropertyName("manifest")] DwgReadManifest Manifest,
+        [property: JsonPropertyName("kind")] string Kind,
+        [property: JsonPropertyName("message")] string Message)
     {
         /// <summary>
         /// Builds a failed reply: Ok is false and Manifest is null, so readers must check Ok before

@@ -22,10 +22,10 @@ public sealed class PluginEntry : IExtensionApplication
     {
         string location = typeof(PluginEntry).Assembly.Location;
         // Fails loudly when the assembly has no file path, rather than hashing nothing.
-        if (string.IsNullOrWhiteSpace(location) || !System.IO.File.Exists(location))
-            throw new System.InvalidOperationException("The loaded AutoCAD plugin assembly path is unavailable.");
-        using System.IO.FileStream stream = System.IO.File.OpenRead(location);
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
+        if (string.IsNullOrWhiteSpace(location) || !File.Exists(location))
+            throw new InvalidOperationException("The loaded AutoCAD plugin assembly path is unavailable.");
+        using FileStream stream = File.OpenRead(location);
+        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
     }
 
     public void Terminate()

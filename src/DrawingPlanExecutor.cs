@@ -1156,7 +1156,7 @@ internal static partial class DrawingPlanExecutor
                     // after AutoCAD has tried to create the requested sidecar.
                     try
                     {
-                        PlotModelSpace(
+                        PlotLayout(
                             document, layoutId, request.Plan, request.PdfPath);
                     }
                     catch (Exception exception)
@@ -1662,17 +1662,17 @@ internal static partial class DrawingPlanExecutor
     }
 
     private static void AddFrame(
-        BlockTableRecord model,
+        BlockTableRecord paper,
         Transaction transaction,
         DrawingPlan plan,
         List<TrackedNativeEntity> trackedEntities)
     {
         // The four frame edges run counterclockwise from the bottom edge, and their roles are
         // numbered 01 to 04 in that order.
-        AddLine(model, transaction, new Point2d(FrameMargin, FrameMargin), new Point2d(plan.Width - FrameMargin, FrameMargin), AnnotationLayer, trackedEntities,
+        AddLine(paper, transaction, new Point2d(FrameMargin, FrameMargin), new Point2d(plan.Width - FrameMargin, FrameMargin), AnnotationLayer, trackedEntities,
             new EntityTrackingSeed(PlanEntityId: null, ExpectedExtents: [FrameMargin, FrameMargin, plan.Width - FrameMargin, FrameMargin], ExpectedMeasurement: null, FeatureId: "generated", Role: "frame_edge_01"));
         AddLine(
-            model,
+            paper,
             transaction,
             new Point2d(plan.Width - FrameMargin, FrameMargin),
             new Point2d(plan.Width - FrameMargin, plan.Height - FrameMargin),
@@ -1680,19 +1680,19 @@ internal static partial class DrawingPlanExecutor
             trackedEntities,
             new EntityTrackingSeed(PlanEntityId: null, ExpectedExtents: [plan.Width - FrameMargin, FrameMargin, plan.Width - FrameMargin, plan.Height - FrameMargin], ExpectedMeasurement: null, FeatureId: "generated", Role: "frame_edge_02"));
         AddLine(
-            model,
+            paper,
             transaction,
             new Point2d(plan.Width - FrameMargin, plan.Height - FrameMargin),
             new Point2d(FrameMargin, plan.Height - FrameMargin),
             AnnotationLayer,
             trackedEntities,
             new EntityTrackingSeed(PlanEntityId: null, ExpectedExtents: [FrameMargin, plan.Height - FrameMargin, plan.Width - FrameMargin, plan.Height - FrameMargin], ExpectedMeasurement: null, FeatureId: "generated", Role: "frame_edge_03"));
-        AddLine(model, transaction, new Point2d(FrameMargin, plan.Height - FrameMargin), new Point2d(FrameMargin, FrameMargin), AnnotationLayer, trackedEntities,
+        AddLine(paper, transaction, new Point2d(FrameMargin, plan.Height - FrameMargin), new Point2d(FrameMargin, FrameMargin), AnnotationLayer, trackedEntities,
             new EntityTrackingSeed(PlanEntityId: null, ExpectedExtents: [FrameMargin, FrameMargin, FrameMargin, plan.Height - FrameMargin], ExpectedMeasurement: null, FeatureId: "generated", Role: "frame_edge_04"));
     }
 
     private static void AddTitleBlock(
-        BlockTableRecord model,
+        BlockTableRecord paper,
         Transaction transaction,
         DrawingPlan plan,
         List<TrackedNativeEntity> trackedEntities)
@@ -1706,7 +1706,7 @@ internal static partial class DrawingPlanExecutor
         {
             lineIndex += 1;
             AddLine(
-                model,
+                paper,
                 transaction,
                 start,
                 end,
@@ -1744,12 +1744,12 @@ internal static partial class DrawingPlanExecutor
         {
             // Labels sit 2 mm in from each column and 5 mm below each row's top line. Roles 01 to
             // 08 follow row-major order, left cell then right cell.
-            AddTitleCell(model, transaction, left + 2, bottom + ((row + 1) * cellHeight) - 5, labels[rows[row].Item1], plan.TitleBlock[rows[row].Item1], trackedEntities, "title_block_text_" + (((row * 2) + 1).ToString("00", CultureInfo.InvariantCulture)));
-            AddTitleCell(model, transaction, left + 90 + 2, bottom + ((row + 1) * cellHeight) - 5, labels[rows[row].Item2], plan.TitleBlock[rows[row].Item2], trackedEntities, "title_block_text_" + (((row * 2) + 2).ToString("00", CultureInfo.InvariantCulture)));
+            AddTitleCell(paper, transaction, left + 2, bottom + ((row + 1) * cellHeight) - 5, labels[rows[row].Item1], plan.TitleBlock[rows[row].Item1], trackedEntities, "title_block_text_" + (((row * 2) + 1).ToString("00", CultureInfo.InvariantCulture)));
+            AddTitleCell(paper, transaction, left + 90 + 2, bottom + ((row + 1) * cellHeight) - 5, labels[rows[row].Item2], plan.TitleBlock[rows[row].Item2], trackedEntities, "title_block_text_" + (((row * 2) + 2).ToString("00", CultureInfo.InvariantCulture)));
         }
         // The profile line is placed 2 mm above the title block.
         AddText(
-            model,
+            paper,
             transaction,
             "GB/T  |  " + plan.Sheet + "  |  " + plan.Projection,
             new Point2d(left, top + 2),
@@ -1761,7 +1761,7 @@ internal static partial class DrawingPlanExecutor
     }
 
     private static void AddTitleCell(
-        BlockTableRecord model,
+        BlockTableRecord paper,
         Transaction transaction,
         double x,
         double y,
@@ -1772,7 +1772,7 @@ internal static partial class DrawingPlanExecutor
     {
         // An empty value leaves only the label and its colon.
         var text = string.IsNullOrWhiteSpace(value) ? label + "：" : label + "：" + value;
-        AddText(model, transaction, text, new Point2d(x, y), 2, 0, AnnotationLayer, trackedEntities, new EntityTrackingSeed(PlanEntityId: null, ExpectedExtents: null, ExpectedMeasurement: null, FeatureId: "generated", Role: role));
+        AddText(paper, transaction, text, new Point2d(x, y), 2, 0, AnnotationLayer, trackedEntities, new EntityTrackingSeed(PlanEntityId: null, ExpectedExtents: null, ExpectedMeasurement: null, FeatureId: "generated", Role: role));
     }
 
     private static void AddEntity(
@@ -1939,7 +1939,7 @@ internal static partial class DrawingPlanExecutor
     }
 
     private static void AddLine(
-        BlockTableRecord model,
+        BlockTableRecord space,
         Transaction transaction,
         Point2d start,
         Point2d end,
@@ -1958,11 +1958,11 @@ internal static partial class DrawingPlanExecutor
                 ExpectedGeometry = [start.X, start.Y, end.X, end.Y],
             };
         }
-        Append(model, transaction, line, trackedEntities, tracking);
+        Append(space, transaction, line, trackedEntities, tracking);
     }
 
     private static void AddText(
-        BlockTableRecord model,
+        BlockTableRecord space,
         Transaction transaction,
         string content,
         Point2d position,
@@ -1980,17 +1980,17 @@ internal static partial class DrawingPlanExecutor
             TextString = content,
         };
         text.Layer = layer;
-        Append(model, transaction, text, trackedEntities, tracking);
+        Append(space, transaction, text, trackedEntities, tracking);
     }
 
     private static void Append(
-        BlockTableRecord model,
+        BlockTableRecord space,
         Transaction transaction,
         Entity entity,
         List<TrackedNativeEntity> trackedEntities = null,
         EntityTrackingSeed tracking = null)
     {
-        model.AppendEntity(entity);
+        space.AppendEntity(entity);
         transaction.AddNewlyCreatedDBObject(entity, true);
         if (trackedEntities is not null && tracking is not null)
         {
@@ -2010,7 +2010,7 @@ internal static partial class DrawingPlanExecutor
         }
     }
 
-    private static void PlotModelSpace(
+    private static void PlotLayout(
         Document document,
         ObjectId layoutId,
         DrawingPlan plan,

@@ -181,12 +181,12 @@ internal static partial class DrawingPlanExecutor
         }
     }
 
-    private static string RequestDigest(DrawingRequest r)
+    private static string RequestDigest(DrawingRequest request)
     {
         // Fields are joined with newlines behind a fixed version tag. The plan, bindings and facts
         // go in as their raw JSON text, so a change in whitespace or key order alone gives a
         // different digest.
-        var canonical = string.Join("\n", "CalbeZa.AutoCAD.JobRequest.v1", r.JobId, r.OutputRoot, r.OutputDir, r.ExportPdf ? "true":"false", r.Plan.GetRawText(), r.Bindings.GetRawText(), r.Facts.GetRawText(), r.ProfileDigest);
+        var canonical = string.Join("\n", "CalbeZa.AutoCAD.JobRequest.v1", request.JobId, request.OutputRoot, request.OutputDir, request.ExportPdf ? "true":"false", request.Plan.GetRawText(), request.Bindings.GetRawText(), request.Facts.GetRawText(), request.ProfileDigest);
         // Lowercase hex gives the 64-character form that ReadReceipt requires, e.g. 32 digest
         // bytes become 64 characters in [0-9a-f].
         return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonical))).ToLowerInvariant();
@@ -319,16 +319,16 @@ internal static partial class DrawingPlanExecutor
             || !FixedDigestEquals(request.ProfileDigest, profile))
             throw new PlanValidationException("profile_digest_mismatch", "The local drawing profile does not match the installed GB/T profile.");
 
-        var b = request.Bindings;
+        var bindings = request.Bindings;
         // Bindings must have exactly these keys, no more and no fewer.
-        ValidateExactKeys(b, new[] { "binding_version", "brief_revision", "plan_digest", "kb_version", "compiler_id", "entities", "dimensions" });
-        if (ReadBoundedInt(b, "binding_version", 1, 1) != 1)
+        ValidateExactKeys(bindings, new[] { "binding_version", "brief_revision", "plan_digest", "kb_version", "compiler_id", "entities", "dimensions" });
+        if (ReadBoundedInt(bindings, "binding_version", 1, 1) != 1)
             throw new PlanValidationException("invalid_bindings", "The local drawing provenance version is unsupported.");
-        ReadBoundedInt(b, "brief_revision", 0, int.MaxValue);
-        ReadBoundedInt(b, "kb_version", 1, int.MaxValue);
-        if (!IsStableIdentifier(ReadString(b, "compiler_id", 80)))
+        ReadBoundedInt(bindings, "brief_revision", 0, int.MaxValue);
+        ReadBoundedInt(bindings, "kb_version", 1, int.MaxValue);
+        if (!IsStableIdentifier(ReadString(bindings, "compiler_id", 80)))
             throw new PlanValidationException("invalid_bindings", "The drawing compiler identifier is invalid.");
-        var planDigest = ReadString(b, "plan_digest", 64);
+        var planDigest = ReadString(bindings, "plan_digest", 64);
         // The plan digest is taken over a key-sorted, compact re-serialisation, so it does not
         // depend on how the sender ordered keys or spaced the JSON, unlike the receipt digest.
         var canonicalPlanDigest = CanonicalSha256(request.Plan);
@@ -336,7 +336,7 @@ internal static partial class DrawingPlanExecutor
             throw new PlanValidationException("plan_digest_mismatch", "The local drawing plan does not match its provenance bindings.");
 
         var facts = ValidateFacts(request.Facts);
-        ValidateBindings(b, request.Plan, facts);
+        ValidateBindings(bindings, request.Plan, facts);
     }
 
     private static Dictionary<string, FactSnapshot> ValidateFacts(JsonElement facts)
@@ -584,7 +584,7 @@ internal static partial class DrawingPlanExecutor
                 && targetType is "line" or "polyline" or "circle" or "arc";
             var selectorValid = lineSelectorValid || circleCenterValid
                 || polylineVertexValid || curvePointValid;
-            if (!(selectorValid))
+            if (!selectorValid)
                 throw new PlanValidationException("invalid_bindings", "A dimension geometry reference uses an incompatible selector.");
             if (selector == "polyline_vertex")
             {
@@ -871,7 +871,7 @@ internal static partial class DrawingPlanExecutor
             if (GetString(item, "field").Length is < 1 or > 120
                 || GetString(item, "question").Length is < 1 or > MaxEntities)
                 throw new PlanValidationException("invalid_plan", "An unresolved item exceeds the supported text limits.");
-            var required = item.GetProperty("required").GetBoolean();
+            _ = item.GetProperty("required").GetBoolean();
         }
         // Any unresolved item marked required stops the run before geometry is parsed, so no DWG
         // is produced.
@@ -1590,7 +1590,7 @@ internal static partial class DrawingPlanExecutor
             var dx = entity.End.X - entity.Start.X;
             var dy = entity.End.Y - entity.Start.Y;
             var length = Math.Sqrt((dx * dx) + (dy * dy));
-            var angle = (Math.Atan2(dy, dx) * 180.0 / Math.PI);
+            var angle = Math.Atan2(dy, dx) * 180.0 / Math.PI;
             // A line's orientation is folded into 0 to 180 degrees, e.g. a line pointing straight
             // down at -90° becomes 90°.
             if (angle < 0) angle += 180.0;

@@ -342,14 +342,14 @@ internal static class NativeDrawingReadback
             if (!objects.TryGetValue(reference.Handle, out var objectId))
             {
                 observed.Add(new ObservedEntity(reference, false, null));
-                AddPropertyCheckForMissing(reference, artifact, prefix, checks);
+                AddMissingEntityCheck(reference, artifact, prefix, checks);
                 continue;
             }
 
             if (transaction.GetObject(objectId, OpenMode.ForRead, false) is not Entity entity)
             {
                 observed.Add(new ObservedEntity(reference, false, null));
-                AddPropertyCheckForMissing(reference, artifact, prefix, checks);
+                AddMissingEntityCheck(reference, artifact, prefix, checks);
                 continue;
             }
 
@@ -458,7 +458,7 @@ internal static class NativeDrawingReadback
         return observed;
     }
 
-    private static void AddPropertyCheckForMissing(
+    private static void AddMissingEntityCheck(
         TrackedNativeEntity reference,
         string artifact,
         string prefix,

@@ -513,16 +513,13 @@ internal sealed class DwgEvidenceReader
                     var polylineGeometry = new Dictionary<string, object?> { ["vertices"] = vertices, ["closed"] = polyline.Closed };
                     if (bulged)
                     {
-                        var normal = polyline.Normal;
                         // An orthonormal in-plane basis (u, w) is built from the polyline normal.
                         // The seed axis is chosen so that it is never nearly parallel to the
                         // normal.
-                        var n = normal.GetNormal();
+                        var n = polyline.Normal.GetNormal();
                         var axisSeed = Math.Abs(n.DotProduct(Vector3d.XAxis)) < 0.9 ? Vector3d.XAxis : Vector3d.YAxis;
-                        normal = n.CrossProduct(axisSeed);
-                        var u = normal.GetNormal();
-                        normal = n.CrossProduct(u);
-                        var w = normal.GetNormal();
+                        var u = n.CrossProduct(axisSeed).GetNormal();
+                        var w = n.CrossProduct(u).GetNormal();
                         var source = polyline.GetPoint3dAt(0);
                         var worldSource = World(source, transforms);
                         // Mapping the unit in-plane vectors through the block transforms shows
@@ -534,7 +531,7 @@ internal sealed class DwgEvidenceReader
                         double wLength = worldW.Length;
                         bool finiteVectors = double.IsFinite(uLength) && double.IsFinite(wLength);
                         double uniformityTolerance = finiteVectors ? 1e-07 * Math.Max(uLength, wLength) : double.NaN;
-                        double orthogonality = finiteVectors && uLength > 0 && wLength > 0 ? (normal = worldU.GetNormal()).DotProduct(worldW.GetNormal()) : double.NaN;
+                        double orthogonality = finiteVectors && uLength > 0 && wLength > 0 ? worldU.GetNormal().DotProduct(worldW.GetNormal()) : double.NaN;
                         if (!finiteVectors || uLength <= 0 || wLength <= 0 || Math.Abs(uLength - wLength) > uniformityTolerance ||
                             !double.IsFinite(orthogonality) || Math.Abs(orthogonality) > 1e-07)
                         {
@@ -542,10 +539,9 @@ internal sealed class DwgEvidenceReader
                                 "A non-uniform block transform turns a bulged polyline arc into unsupported ellipse geometry.");
                         }
                         var worldZ = World(source + n, transforms) - worldSource;
-                        normal = worldU.CrossProduct(worldW);
                         // A mirroring transform flips the plane's handedness, so the stored bulge
                         // signs would describe arcs bending the wrong way.
-                        double orientation = normal.DotProduct(worldZ);
+                        double orientation = worldU.CrossProduct(worldW).DotProduct(worldZ);
                         if (!double.IsFinite(orientation) || orientation <= 0)
                         {
                             return (polylineGeometry, null, null, null,
@@ -561,8 +557,7 @@ internal sealed class DwgEvidenceReader
                     // equal-length, perpendicular test as for polylines decides whether the image
                     // is still a circle.
                     var xAxis = (circle.GetPointAtParameter(0) - circle.Center).GetNormal();
-                    var normalAxis = circle.Normal;
-                    var yAxis = (normalAxis = normalAxis.CrossProduct(xAxis)).GetNormal();
+                    var yAxis = circle.Normal.CrossProduct(xAxis).GetNormal();
                     var worldXAxis = World(circle.Center + xAxis, transforms) - circleCenter;
                     var worldYAxis = World(circle.Center + yAxis, transforms) - circleCenter;
                     double xAxisLength = worldXAxis.Length;
@@ -570,7 +565,7 @@ internal sealed class DwgEvidenceReader
                     bool finiteCircleVectors = double.IsFinite(xAxisLength) && double.IsFinite(yAxisLength);
                     double circleUniformityTolerance = finiteCircleVectors ? 1e-07 * Math.Max(xAxisLength, yAxisLength) : double.NaN;
                     double circleOrthogonality = finiteCircleVectors && xAxisLength > 0 && yAxisLength > 0
-                        ? (normalAxis = worldXAxis.GetNormal()).DotProduct(worldYAxis.GetNormal()) : double.NaN;
+                        ? worldXAxis.GetNormal().DotProduct(worldYAxis.GetNormal()) : double.NaN;
                     if (!finiteCircleVectors || xAxisLength <= 0 || yAxisLength <= 0 || Math.Abs(xAxisLength - yAxisLength) > circleUniformityTolerance ||
                         !double.IsFinite(circleOrthogonality) || Math.Abs(circleOrthogonality) > 1e-07)
                     {
@@ -589,8 +584,7 @@ internal sealed class DwgEvidenceReader
                     var arcStart = World(arc.StartPoint, transforms);
                     var arcEnd = World(arc.EndPoint, transforms);
                     var arcXAxis = (arc.StartPoint - arc.Center).GetNormal();
-                    var arcNormalAxis = arc.Normal;
-                    var arcYAxis = (arcNormalAxis = arcNormalAxis.CrossProduct(arcXAxis)).GetNormal();
+                    var arcYAxis = arc.Normal.CrossProduct(arcXAxis).GetNormal();
                     var worldArcXAxis = World(arc.Center + arcXAxis, transforms) - arcCenter;
                     var worldArcYAxis = World(arc.Center + arcYAxis, transforms) - arcCenter;
                     double arcXAxisLength = worldArcXAxis.Length;
@@ -598,7 +592,7 @@ internal sealed class DwgEvidenceReader
                     bool finiteArcVectors = double.IsFinite(arcXAxisLength) && double.IsFinite(arcYAxisLength);
                     double arcUniformityTolerance = finiteArcVectors ? 1e-07 * Math.Max(arcXAxisLength, arcYAxisLength) : double.NaN;
                     double arcOrthogonality = finiteArcVectors && arcXAxisLength > 0 && arcYAxisLength > 0
-                        ? (arcNormalAxis = worldArcXAxis.GetNormal()).DotProduct(worldArcYAxis.GetNormal()) : double.NaN;
+                        ? worldArcXAxis.GetNormal().DotProduct(worldArcYAxis.GetNormal()) : double.NaN;
                     if (!finiteArcVectors || arcXAxisLength <= 0 || arcYAxisLength <= 0 || Math.Abs(arcXAxisLength - arcYAxisLength) > arcUniformityTolerance ||
                         !double.IsFinite(arcOrthogonality) || Math.Abs(arcOrthogonality) > 1e-07)
                     {

@@ -692,12 +692,12 @@ internal sealed class DwgEvidenceReader
                 if (transaction.GetObject(id, OpenMode.ForRead, false) is not Viewport viewport) continue;
                 var viewDirection = viewport.ViewDirection;
                 var viewTarget = viewport.ViewTarget;
-                var viewCenter = viewport.CenterPoint;
+                var paperCenter = viewport.CenterPoint;
                 int number = viewport.Number;
                 viewports.Add(new Dictionary<string, object?>
                 {
                     ["number"] = number > 0 ? number : null, ["handle"] = viewport.Handle.ToString(),
-                    ["center_point"] = Point(viewCenter), ["width"] = viewport.Width, ["height"] = viewport.Height,
+                    ["center_point"] = Point(paperCenter), ["width"] = viewport.Width, ["height"] = viewport.Height,
                     ["view_center"] = new[] { viewport.ViewCenter.X, viewport.ViewCenter.Y },
                     ["view_target"] = Point(viewTarget), ["view_direction"] = new[] { viewDirection.X, viewDirection.Y, viewDirection.Z },
                     ["view_height"] = viewport.ViewHeight, ["twist_angle"] = viewport.TwistAngle, ["custom_scale"] = viewport.CustomScale,
@@ -707,7 +707,7 @@ internal sealed class DwgEvidenceReader
                         ["source"] = "WCS to viewport paper coordinates", ["view_direction"] = new[] { viewDirection.X, viewDirection.Y, viewDirection.Z },
                         ["view_target"] = Point(viewTarget), ["view_center"] = new[] { viewport.ViewCenter.X, viewport.ViewCenter.Y },
                         ["view_height"] = viewport.ViewHeight, ["twist_angle"] = viewport.TwistAngle,
-                        ["paper_center"] = Point(viewCenter), ["paper_width"] = viewport.Width, ["paper_height"] = viewport.Height,
+                        ["paper_center"] = Point(paperCenter), ["paper_width"] = viewport.Width, ["paper_height"] = viewport.Height,
                         ["model_to_paper_scale"] = viewport.CustomScale
                     }
                 });
